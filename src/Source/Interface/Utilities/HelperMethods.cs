@@ -63,7 +63,7 @@ namespace evrilix.CSharpScript.Utilities
         /// <returns>A <see cref="string"/> containing the directory of the main module of the current process.</returns>
         internal static string GetExecutionDir()
         {
-            string path = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string path = AppDomain.CurrentDomain.BaseDirectory;
             Logger.WriteLine($"Getting directory of executing assembly: {path}");
             return path;
         }

@@ -1,0 +1,21 @@
+using evrilix.CSharpScript.Engine;
+using evrilix.CSharpScript.Utilities;
+using System;
+
+namespace evrilix.CSharpScript.Example
+{
+    /// <summary>
+    /// A console host that runs the script file named by its first argument.
+    /// </summary>
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            var engine = new CSharpScriptEngine();
+            CSharpScriptEngine.UseErrorCallback = true;
+            engine.AddErrorCallback(new ErrorHandler((lineText, line, position, errorMessage) =>
+                Console.WriteLine($"Error at line {line}, column {position}: {errorMessage}")));
+            engine.ProcessScript(args[0], true);
+        }
+    }
+}
