@@ -48,6 +48,7 @@ namespace evrilix.CSharpScript.Engine
         compilerParams.TempFiles = new TempFileCollection(_tempDirectory, true); // keep our temp files in our directory if we do a debug compilation
       }
 
+      DumpScriptText(codeProvider, compileUnit);
       CompilerResults results = codeProvider.CompileAssemblyFromDom(compilerParams, compileUnit);
       Logger.WriteLine("Compiling finished");
 
