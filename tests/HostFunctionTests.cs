@@ -47,7 +47,7 @@ namespace evrilix.CSharpScript.Tests
         {
             var host = new Host();
             var engine = host.CreateEngine();
-            engine.AddMethod("", "Echo");
+            engine.AddMethod(null, "Echo");
 
             engine.ProcessScript("WScript.Echo(\"hi\", 2);", false);
 

@@ -100,7 +100,7 @@ namespace evrilix.CSharpScript.Utilities
         /// <returns>The type name or a default.</returns>
         public static string GetCorrectTypeName(string typeName)
         {
-            if (typeName == Constants.PARSER.MAINCLASSNAME || typeName.Length == 0)
+            if (typeName == Constants.PARSER.MAINCLASSNAME || string.IsNullOrEmpty(typeName))
             {
                 // No Scriptobject is specified, assume a single class script
                 return Constants.PARSER.SCRIPTOBJECTNAME;
