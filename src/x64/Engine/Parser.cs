@@ -672,7 +672,8 @@ namespace evrilix.CSharpScript.Engine
                     field.Name = Constants.PARSER.CONSTPROPERTYFIELDPREFIX + prop.Name;
                     field.Attributes = MemberAttributes.Private | MemberAttributes.Static;
                     field.Type = new CodeTypeReference(valueType);
-                    field.InitExpression = new CodePrimitiveExpression(prop.Value);
+                    if (valueType.IsPrimitive || valueType == typeof(string))
+                        field.InitExpression = new CodePrimitiveExpression(prop.Value);
 
                     typeDeclaration.Members.Add(field);
 

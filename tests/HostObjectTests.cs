@@ -40,7 +40,7 @@ namespace evrilix.CSharpScript.Tests
         }
     }
 
-    public class HostFunctionTests
+    public class HostObjectTests
     {
         [Fact]
         public void StatementScriptCallsHostFunction()
@@ -52,6 +52,19 @@ namespace evrilix.CSharpScript.Tests
             engine.ProcessScript("WScript.Echo(\"hi\", 2);", false);
 
             Assert.Equal(new[] { ".Echo(hi,2)" }, host.Calls);
+        }
+
+        [Fact]
+        public void ScriptReadsConstantListProperty()
+        {
+            var host = new Host();
+            var engine = host.CreateEngine();
+            engine.AddProperty("", "Users", new List<string> { "ann", "bob" }, false);
+            engine.AddMethod("", "Report");
+
+            engine.ProcessScript("WScript.Report(WScript.Users.Count, WScript.Users[1]);", false);
+
+            Assert.Equal(new[] { ".Report(2,bob)" }, host.Calls);
         }
     }
 }
