@@ -227,7 +227,7 @@ namespace evrilix.CSharpScript.Engine
 
                                         systemAssemblies.Add(assemblyFromReferenceOnly.Location);
                                     }
-                                    catch (FileLoadException)
+                                    catch (IOException)
                                     {
                                         throw new UserDisplayableException($"Could not resolve assembly '{assemblyToInclude}'. Make sure the file path is correct. To reference an assembly from the GAC, try to specify the fully qualified assembly name.");
                                     }
