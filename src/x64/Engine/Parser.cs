@@ -290,6 +290,7 @@ namespace evrilix.CSharpScript.Engine
                                     )
                                 )
                                 {
+                                    ErrorLineOffset--;
                                     continue; // jump to next line (without adding current line to the current transferred code string)
                                 }
                             }
@@ -380,8 +381,8 @@ namespace evrilix.CSharpScript.Engine
 
                 if (IncludeDebugInformation)
                 {
-                    transformedCode = transformedCode.Insert(indexAfterEntryPointDeclaration, System.Environment.NewLine + "if (System.Diagnostics.Debugger.IsAttached) { System.Diagnostics.Debugger.Break(); }");
-                    transformedCode = transformedCode.Insert(indexAfterEntryPointDeclaration, System.Environment.NewLine + "System.Diagnostics.Debugger.Launch();");
+                    transformedCode = transformedCode.Insert(indexAfterEntryPointDeclaration, "if (System.Diagnostics.Debugger.IsAttached) { System.Diagnostics.Debugger.Break(); }" + System.Environment.NewLine);
+                    transformedCode = transformedCode.Insert(indexAfterEntryPointDeclaration, "System.Diagnostics.Debugger.Launch();" + System.Environment.NewLine);
 
                     ErrorLineOffset += 2;
                 }
