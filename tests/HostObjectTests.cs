@@ -1,45 +1,8 @@
-using evrilix.CSharpScript.Engine;
-using evrilix.CSharpScript.Utilities;
-using System;
 using System.Collections.Generic;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace evrilix.CSharpScript.Tests
 {
-    /// <summary>
-    /// Host side of the script calls: handlers live in the host's AppDomain and are called across the boundary.
-    /// </summary>
-    public class Host : MarshalByRefObject
-    {
-        public readonly List<string> Calls = new List<string>();
-        public readonly List<string> Errors = new List<string>();
-
-        public object Function(string objectName, string variableName, object[] parameter)
-        {
-            Calls.Add($"{objectName}.{variableName}({string.Join(",", parameter)})");
-            return null;
-        }
-
-        public void Error(string lineText, int line, int position, string errorMessage)
-        {
-            Errors.Add($"{line},{position}: {errorMessage}");
-        }
-
-        /// <summary>
-        /// Creates an engine whose errors reach <see cref="Errors"/>.
-        /// </summary>
-        public CSharpScriptEngine CreateEngine()
-        {
-            var engine = new CSharpScriptEngine();
-            CSharpScriptEngine.UseErrorCallback = true;
-            engine.AddErrorCallback(new ErrorHandler(Error));
-            engine.AddDelegate(Constants.PARSER.GENERICFUNCTIONNAME, new FunctionHandler(Function));
-            return engine;
-        }
-    }
-
     public class HostObjectTests
     {
         [Fact]
@@ -65,6 +28,45 @@ namespace evrilix.CSharpScript.Tests
             engine.ProcessScript("WScript.Report(WScript.Users.Count, WScript.Users[1]);", false);
 
             Assert.Equal(new[] { ".Report(2,bob)" }, host.Calls);
+        }
+
+        [Fact]
+        public void PropertyIsReadAndWrittenThroughHandlers()
+        {
+            var host = new Host();
+            host.Values[".Count"] = 41;
+            var engine = host.CreateEngine();
+            engine.AddProperty("", "Count", null, true);
+
+            engine.ProcessScript("WScript.Count = WScript.Count + 1;", false);
+
+            Assert.Equal(42, host.Values[".Count"]);
+        }
+
+        [Fact]
+        public void PropertyWithoutSetterCannotBeAssigned()
+        {
+            var host = new Host();
+            var engine = host.CreateEngine();
+            engine.AddProperty("", "Total", null, false);
+
+            engine.ProcessScript("WScript.Total = 1;", false);
+
+            Assert.Contains(host.Errors, error => error.StartsWith("1,") && error.Contains("WScript.Total") && error.Contains("read-only"));
+        }
+
+        [Fact]
+        public void NamedParentOffersPropertyAndFunction()
+        {
+            var host = new Host();
+            host.Values["Shop.Count"] = 3;
+            var engine = host.CreateEngine();
+            engine.AddProperty("Shop", "Count", null, true);
+            engine.AddMethod("Shop", "Buy");
+
+            engine.ProcessScript("Shop.Buy(\"apple\", Shop.Count);", false);
+
+            Assert.Equal(new[] { "Shop.Buy(apple,3)" }, host.Calls);
         }
     }
 }

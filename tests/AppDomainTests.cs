@@ -1,0 +1,42 @@
+using System.Threading;
+using Xunit;
+
+namespace evrilix.CSharpScript.Tests
+{
+    public class AppDomainTests
+    {
+        [Fact]
+        public void KeptAppDomainKeepsStaticFieldUntilUnloaded()
+        {
+            Host.UseNewCache(10);
+            var host = new Host();
+            var engine = host.CreateEngine();
+            engine.AddMethod("", "Report");
+            engine.InitializeDomain(101);
+            engine.KeepAppDomainsLoaded = true;
+            const string script = "static int runs;\nstatic void Main()\n{\n    WScript.Report(++runs);\n}";
+
+            engine.ProcessScript(script, false);
+            engine.ProcessScript(script, false);
+            engine.UnloadFinishedPersistentAppDomains();
+            engine.ProcessScript(script, false);
+
+            Assert.Equal(new[] { ".Report(1)", ".Report(2)", ".Report(1)" }, host.Calls);
+        }
+
+        [Fact]
+        public void AbortExecutionEndsEndlessScript()
+        {
+            var host = new Host();
+            var engine = host.CreateEngine();
+            engine.AddMethod("", "Report");
+            var run = new Thread(() => engine.ProcessScript("WScript.Report(\"looping\");\nwhile (true) { }", false)) { IsBackground = true };
+
+            run.Start();
+            Assert.True(host.Called.WaitOne(30000));
+            engine.AbortExecution();
+
+            Assert.True(run.Join(30000));
+        }
+    }
+}
