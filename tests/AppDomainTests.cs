@@ -6,7 +6,7 @@ namespace evrilix.CSharpScript.Tests
     public class AppDomainTests
     {
         [Fact]
-        public void KeptAppDomainKeepsStaticFieldUntilUnloaded()
+        public void KeptAppDomainKeepsStaticFieldUntilResetOrUnloaded()
         {
             Host.UseNewCache(10);
             var host = new Host();
@@ -18,10 +18,13 @@ namespace evrilix.CSharpScript.Tests
 
             engine.ProcessScript(script, false);
             engine.ProcessScript(script, false);
+            engine.ResetAppDomain();
+            engine.ProcessScript(script, false);
+            engine.ProcessScript(script, false);
             engine.UnloadFinishedPersistentAppDomains();
             engine.ProcessScript(script, false);
 
-            Assert.Equal(new[] { ".Report(1)", ".Report(2)", ".Report(1)" }, host.Calls);
+            Assert.Equal(new[] { ".Report(1)", ".Report(2)", ".Report(1)", ".Report(2)", ".Report(1)" }, host.Calls);
         }
 
         [Fact]

@@ -37,6 +37,20 @@ namespace evrilix.CSharpScript.Tests
             Assert.Equal(new[] { ".Report(Hello script)" }, host.Calls);
         }
 
+        [Theory]
+        [InlineData("static void Main()\n{\n    WScript.Report(\"$0.50, $$ and $_\");\n}", ".Report($0.50, $$ and $_)")]
+        [InlineData("void Main()\n{\n    WScript.Report(\"instance\");\n}", ".Report(instance)")]
+        public void MainIsRunAsWritten(string script, string call)
+        {
+            var host = new Host();
+            var engine = host.CreateEngine();
+            engine.AddMethod("", "Report");
+
+            engine.ProcessScript(script, false);
+
+            Assert.Equal(new[] { call }, host.Calls);
+        }
+
         [Fact]
         public void ExitAndDebuggerLinesAreDroppedAndVisualStudioRegionIsCommentedOut()
         {

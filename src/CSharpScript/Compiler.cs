@@ -94,7 +94,7 @@ namespace evrilix.CSharpScript.Engine
             + (errorsFound && warningsFound ? Environment.NewLine : string.Empty)
             + (warningsFound ? warningString : string.Empty);
 
-        if(!CSharpScriptEngine.UseErrorCallback)
+        if(!(CSharpScriptEngine.UseErrorCallback && CSharpScriptEngine.ErrorHandler != null))
           MessageBox.Show(retString, "C# Script – " + LanguageResources.CompilationError);
         Logger.WriteLine(string.Format("Compiler " + LanguageResources.Errors + "/" + LanguageResources.Warnings + ":{0}{1}{2}", Environment.NewLine, Constants.LOGGER.WHITESPACEINDENT, retString));
 

@@ -170,6 +170,12 @@ namespace evrilix.CSharpScript.Utilities
                 }
             }
 
+            // A kept AppDomain stays loaded only until the next reset
+            lock (_persistentAppDomainLock)
+            {
+                _persistentAppDomains.Remove(domainID);
+            }
+
             if (RemoveAppDomainContext(domainID))
             {
                 CreateAppDomainContext(domainID, assemblyBaseDirectory);

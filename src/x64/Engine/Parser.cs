@@ -421,7 +421,7 @@ namespace evrilix.CSharpScript.Engine
 
             if (mainMethodFound)
             {
-                finishedCodeText = Regex.Replace(usingCodeMemoryStream.ToString(), $"public\\s+static\\s+void\\s+{Constants.PARSER.DUMMYMETHODNAME}\\s*\\(\\s*\\)\\s*\\{{\\s*\\}}", transformedCode);
+                finishedCodeText = Regex.Replace(usingCodeMemoryStream.ToString(), $"public\\s+static\\s+void\\s+{Constants.PARSER.DUMMYMETHODNAME}\\s*\\(\\s*\\)\\s*\\{{\\s*\\}}", transformedCode.Replace("$", "$$"));
                 Logger.WriteLine("Script code injected into codedom-generated framework");
             }
             else
@@ -558,7 +558,7 @@ namespace evrilix.CSharpScript.Engine
             CodeParameterDeclarationExpression stringInvokeParamMI = new CodeParameterDeclarationExpression(typeof(string), "mi");
             stringInvoke.Parameters.Add(stringInvokeParamMI);
 
-            CodeSnippetExpression stringInvokeInvoker = new CodeSnippetExpression("this.GetType().GetMethod(mi, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).Invoke(this, null)");
+            CodeSnippetExpression stringInvokeInvoker = new CodeSnippetExpression("this.GetType().GetMethod(mi, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).Invoke(this, null)");
             stringInvoke.Statements.Add(stringInvokeInvoker);
 
             mainClass.Members.Add(stringInvoke);
