@@ -28,6 +28,24 @@ namespace evrilix.CSharpScript.Tests
         }
 
         [Fact]
+        public void KeptAppDomainRunsScriptsAfterCacheMoves()
+        {
+            Host.UseNewCache(10);
+            var host = new Host();
+            var engine = host.CreateEngine();
+            engine.AddMethod("", "Report");
+            engine.InitializeDomain(102);
+            engine.KeepAppDomainsLoaded = true;
+
+            engine.ProcessScript("WScript.Report(\"first\");", false);
+            Host.UseNewCache(10);
+            engine.ProcessScript("WScript.Report(\"second\");", false);
+            engine.UnloadFinishedPersistentAppDomains();
+
+            Assert.Equal(new[] { ".Report(first)", ".Report(second)" }, host.Calls);
+        }
+
+        [Fact]
         public void AbortExecutionEndsEndlessScript()
         {
             var host = new Host();

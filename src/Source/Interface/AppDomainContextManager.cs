@@ -144,9 +144,8 @@ namespace evrilix.CSharpScript.Utilities
                 return null;
             }
 
-            if (appDomainContext.DomainApplicationBase != assemblyBaseDirectory)
+            if (appDomainContext.DomainApplicationBase != assemblyBaseDirectory && RemoveAppDomainContext(domainID))
             {
-                RemoveAppDomainContext(domainID);
                 appDomainContext = GetAppDomainContext(domainID, recursionDepth + 1, assemblyBaseDirectory);
             }
 
