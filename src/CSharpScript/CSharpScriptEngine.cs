@@ -527,13 +527,13 @@ namespace evrilix.CSharpScript.Engine
                         //variables such as {line} can avoid the issue until another way is found.
                         var rgxLineNumber = new Regex(@"(?:line|Zeile) (?<linenumber>[0-9]+)");
                         var matches = rgxLineNumber.Matches(message);
-                        foreach (Match lineNumber in matches)
+                        foreach (Match lineNumber in matches.Cast<Match>().Reverse())
                         {
                             int numberToTranslate = 0;
                             if (int.TryParse(lineNumber.Groups["linenumber"].Value, out numberToTranslate))
                             {
                                 if (numberToTranslate - errorLineOffset > 0)
-                                    message = message.Replace(lineNumber.ToString(), string.Format("{0} ({1} {2} {3})", lineNumber.ToString(), LanguageResources.Line, numberToTranslate - errorLineOffset, LanguageResources.OriginalScript));
+                                    message = message.Remove(lineNumber.Index, lineNumber.Length).Insert(lineNumber.Index, string.Format("{0} ({1} {2} {3})", lineNumber.ToString(), LanguageResources.Line, numberToTranslate - errorLineOffset, LanguageResources.OriginalScript));
                             }
                         }
                     }
