@@ -37,12 +37,12 @@ namespace evrilix.CSharpScript.Tests
             engine.InitializeDomain(102);
             engine.KeepAppDomainsLoaded = true;
 
-            engine.ProcessScript("WScript.Report(\"first\");", false);
+            engine.ProcessScript("WScript.Report(\"before move\");", false);
             Host.UseNewCache(10);
-            engine.ProcessScript("WScript.Report(\"second\");", false);
+            engine.ProcessScript("WScript.Report(\"after move\");", false);
             engine.UnloadFinishedPersistentAppDomains();
 
-            Assert.Equal(new[] { ".Report(first)", ".Report(second)" }, host.Calls);
+            Assert.Equal(new[] { ".Report(before move)", ".Report(after move)" }, host.Calls);
         }
 
         [Fact]
