@@ -227,8 +227,8 @@ namespace evrilix.CSharpScript.Engine
                     Logger.WriteLine("No cached assembly found, creating one");
 
                     Logger.WriteLine("Start parsing");
-                    var compileUnit = new Parser(SOC, includeDebugInformation);
-                    var parsed = compileUnit.Parse(script, isPath ? scriptContent : null);
+                    var parser = new Parser(SOC, includeDebugInformation);
+                    var parsed = parser.Parse(script, isPath ? scriptContent : null);
                     Logger.WriteLine(string.Format("Parsing finished, success: {0}", parsed.ToString()));
 
                     if (parsed)
@@ -243,11 +243,11 @@ namespace evrilix.CSharpScript.Engine
                             var compiler = new Compiler(cacheItemPath, sessionGUID);
                             compiler.IncludeDebugInformation = includeDebugInformation;
 
-                            var compiled = compiler.Compile(compileUnit.CompileUnit, compileUnit.ErrorLineOffset);
+                            var compiled = compiler.Compile(parser.CompileUnit, parser.ErrorLineOffset);
                             if (compiled)
                             {
-                                var cacheItem = new Cache.CacheItem(compiler.CompiledAssemblyPath, compileUnit.ErrorLineOffset, compileUnit.ReferencedAssemblies, compileUnit.HasSpecifiedReferenceCaching);
-                                InvokeScript(cacheItem, compileUnit.TypesWithInitializer, includeDebugInformation, KeepAppDomainsLoaded);
+                                var cacheItem = new Cache.CacheItem(compiler.CompiledAssemblyPath, parser.ErrorLineOffset, parser.ReferencedAssemblies, parser.HasSpecifiedReferenceCaching);
+                                InvokeScript(cacheItem, parser.TypesWithInitializer, includeDebugInformation, KeepAppDomainsLoaded);
                                 Cache.AddToCache(script, cacheItem, includeDebugInformation);
                             }
                             else

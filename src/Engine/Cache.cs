@@ -79,10 +79,10 @@ namespace evrilix.CSharpScript.Engine
           {
             foreach(var hash in _hashQueue)
             {
-              CacheItem assemblyPath = null;
-              if (_hashAssemblyAssociation.TryGetValue(hash, out assemblyPath) && File.Exists(assemblyPath.AssemblyPath))
+              CacheItem cacheItem = null;
+              if (_hashAssemblyAssociation.TryGetValue(hash, out cacheItem) && File.Exists(cacheItem.AssemblyPath))
               {
-                Tuple<string, CacheItem> addItem = new Tuple<string, CacheItem>(hash, assemblyPath);
+                Tuple<string, CacheItem> addItem = new Tuple<string, CacheItem>(hash, cacheItem);
                 serializableObject.Add(addItem);
               }
             }
@@ -109,11 +109,11 @@ namespace evrilix.CSharpScript.Engine
     {
       Logger.WriteLine("Looking for cached assembly");
       CacheItem returnAssemblyLocation = null;
-      using (MD5 md5Hahser = MD5.Create())
+      using (MD5 md5Hasher = MD5.Create())
       {
         string toCacheText = string.Format("{0}{1}", scriptText, bDebugInformationIncluded ? Constants.CACHE.DEBUGSCRIPTPOSTFIX : "");
         byte[] toCacheByte = Encoding.Unicode.GetBytes(toCacheText);
-        string hash = Convert.ToBase64String(md5Hahser.ComputeHash(toCacheByte));
+        string hash = Convert.ToBase64String(md5Hasher.ComputeHash(toCacheByte));
 
         lock (_lock)
         {
@@ -191,11 +191,11 @@ namespace evrilix.CSharpScript.Engine
       {
         if (CacheSize != 0)
         {
-          using (MD5 md5Hahser = MD5.Create())
+          using (MD5 md5Hasher = MD5.Create())
           {
             string toCacheText = string.Format("{0}{1}", scriptText, bDebugInformationIncluded ? Constants.CACHE.DEBUGSCRIPTPOSTFIX : "");
             byte[] toCacheByte = Encoding.Unicode.GetBytes(toCacheText);
-            string hash = Convert.ToBase64String(md5Hahser.ComputeHash(toCacheByte));
+            string hash = Convert.ToBase64String(md5Hasher.ComputeHash(toCacheByte));
 
             lock (_lock)
             {
@@ -211,13 +211,13 @@ namespace evrilix.CSharpScript.Engine
                   for (int i = _hashQueue.Count - CacheSize; i > 0; i--)
                   {
                     string queuedAssembly = _hashQueue.ElementAt(0);
-                    CacheItem assemblyPath = null;
-                    if (_hashAssemblyAssociation.TryGetValue(queuedAssembly, out assemblyPath) && assemblyPath != null)
+                    CacheItem queuedCacheItem = null;
+                    if (_hashAssemblyAssociation.TryGetValue(queuedAssembly, out queuedCacheItem) && queuedCacheItem != null)
                     {
                       _hashQueue.RemoveAt(0);
-                      DeleteCachePath(Path.GetDirectoryName(assemblyPath.AssemblyPath));
+                      DeleteCachePath(Path.GetDirectoryName(queuedCacheItem.AssemblyPath));
                       _hashAssemblyAssociation.TryRemove(queuedAssembly, out _);
-                      Logger.WriteLine(string.Format("Deleted old assembly '{0}'", assemblyPath.AssemblyPath));
+                      Logger.WriteLine(string.Format("Deleted old assembly '{0}'", queuedCacheItem.AssemblyPath));
                     }
                   }
                 }

@@ -121,17 +121,17 @@ namespace evrilix.CSharpScript.Engine
 
             foreach (string reference in _predefinedUserReferences)
             {
-                string reference2 = reference;
+                string referencePath = reference;
                 if (!reference.Contains("\\"))
                 {
-                    reference2 = Path.Combine(executionDir, reference);
-                    if (!File.Exists(reference2))
+                    referencePath = Path.Combine(executionDir, reference);
+                    if (!File.Exists(referencePath))
                     {
-                        reference2 = HelperMethods.FindAssemblyPathInEnvironmentVariables(reference);
+                        referencePath = HelperMethods.FindAssemblyPathInEnvironmentVariables(reference);
                     }
                 }
 
-                userAssemblies.Add(reference2);
+                userAssemblies.Add(referencePath);
             }
 
             HelperMethods.CopyAssembliesToDirectory(userAssemblies, Cache.CacheFileLocation);
@@ -397,8 +397,8 @@ namespace evrilix.CSharpScript.Engine
             CodeNamespace usingNamespace = AddUsings(usings);
             CodeNamespace objectNamespace = CreateNamespace(CreateCodeTypeDeclarations(mainMethodFound, transformedCode));
 
-            var usingCodeMemoryStream = new StringBuilder();
-            using (StringWriter sourceWriter = new StringWriter(usingCodeMemoryStream))
+            var generatedCode = new StringBuilder();
+            using (StringWriter sourceWriter = new StringWriter(generatedCode))
             {
                 var codeGeneratorOptions = new CodeGeneratorOptions()
                 {
@@ -421,12 +421,12 @@ namespace evrilix.CSharpScript.Engine
 
             if (mainMethodFound)
             {
-                finishedCodeText = Regex.Replace(usingCodeMemoryStream.ToString(), $"public\\s+static\\s+void\\s+{Constants.PARSER.DUMMYMETHODNAME}\\s*\\(\\s*\\)\\s*\\{{\\s*\\}}", transformedCode.Replace("$", "$$"));
+                finishedCodeText = Regex.Replace(generatedCode.ToString(), $"public\\s+static\\s+void\\s+{Constants.PARSER.DUMMYMETHODNAME}\\s*\\(\\s*\\)\\s*\\{{\\s*\\}}", transformedCode.Replace("$", "$$"));
                 Logger.WriteLine("Script code injected into codedom-generated framework");
             }
             else
             {
-                finishedCodeText = usingCodeMemoryStream.ToString();
+                finishedCodeText = generatedCode.ToString();
             }
             #endregion
 
@@ -548,17 +548,17 @@ namespace evrilix.CSharpScript.Engine
 
             Logger.WriteLine($"Created type: \"{mainClass.Name}\"");
 
-            #region 'Invoke(string mi)' method generation and insertion
+            #region 'Invoke(string methodName)' method generation and insertion
 
             CodeMemberMethod stringInvoke = new CodeMemberMethod();
             stringInvoke.Name = "Invoke";
             stringInvoke.Attributes = MemberAttributes.Public | MemberAttributes.Final;
             stringInvoke.ReturnType = new CodeTypeReference(typeof(void));
 
-            CodeParameterDeclarationExpression stringInvokeParamMI = new CodeParameterDeclarationExpression(typeof(string), "mi");
-            stringInvoke.Parameters.Add(stringInvokeParamMI);
+            CodeParameterDeclarationExpression stringInvokeParamMethodName = new CodeParameterDeclarationExpression(typeof(string), "methodName");
+            stringInvoke.Parameters.Add(stringInvokeParamMethodName);
 
-            CodeSnippetExpression stringInvokeInvoker = new CodeSnippetExpression("this.GetType().GetMethod(mi, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).Invoke(this, null)");
+            CodeSnippetExpression stringInvokeInvoker = new CodeSnippetExpression("this.GetType().GetMethod(methodName, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).Invoke(this, null)");
             stringInvoke.Statements.Add(stringInvokeInvoker);
 
             mainClass.Members.Add(stringInvoke);

@@ -11,7 +11,7 @@ namespace evrilix.CSharpScript.Utilities
 
     public interface ICSharpDomainProxy
     {
-        void Invoke(string mi);
+        void Invoke(string methodName);
 
         void InitializeHostApplications(string hostName, object dispatch, uint pid);
 

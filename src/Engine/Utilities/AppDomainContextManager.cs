@@ -17,7 +17,7 @@ namespace evrilix.CSharpScript.Utilities
 
         private static object _appDomainLock = new object();
         private static object _appDomainAddLock = new object();
-        private static object _runninScriptCountLock = new object();
+        private static object _runningScriptCountLock = new object();
         private static object _persistentAppDomainLock = new object();
 
         private static ConcurrentDictionary<uint, AppDomainContext> _openAppDomains = new ConcurrentDictionary<uint, AppDomainContext>();
@@ -231,7 +231,7 @@ namespace evrilix.CSharpScript.Utilities
         /// <param name="domainID">The ID of the AppDomain to increase the pending script count for.</param>
         internal static void IncreaseRunningScriptCount(uint domainID)
         {
-            lock (_runninScriptCountLock)
+            lock (_runningScriptCountLock)
             {
                 uint count = _appDomainRunCount.GetOrAdd(domainID, 0);
                 _appDomainRunCount.TryUpdate(domainID, count + 1, count);
@@ -245,7 +245,7 @@ namespace evrilix.CSharpScript.Utilities
         /// <param name="domainID">The ID of the AppDomain to decrease the pending script count for.</param>
         internal static void DecreaseRunningScriptCount(uint domainID)
         {
-            lock (_runninScriptCountLock)
+            lock (_runningScriptCountLock)
             {
                 uint count = _appDomainRunCount.GetOrAdd(domainID, 0);
                 _appDomainRunCount.TryUpdate(domainID, count - 1, count);

@@ -4,7 +4,7 @@ using System.Reflection;
 namespace evrilix.CSharpScript.Utilities
 {
     /// <summary>
-    /// This class is used to instantiate <see cref="CSharpDomainProxy"/> instances in a new <see cref="AppDomain"/>.
+    /// This class is used to instantiate <see cref="ICSharpDomainProxy"/> instances in a new <see cref="AppDomain"/>.
     /// </summary>
     public class AppDomainProxyFactory : MarshalByRefObject
     {
@@ -18,11 +18,11 @@ namespace evrilix.CSharpScript.Utilities
 
         #region Methods
         /// <summary>
-        /// Method for creating an instance of a type that is derived from <see cref="CSharpDomainProxy"/>
+        /// Method for creating an instance of a type that is derived from <see cref="ICSharpDomainProxy"/>
         /// in a new <see cref="AppDomain"/>.
         /// </summary>
         /// <param name="assemblyFile">The assembly that contains the class to be instantiated.</param>
-        /// <param name="typeName">The type name of the class to be instantiated. (Needs to be derived from <see cref="CSharpDomainProxy"/>).</param>
+        /// <param name="typeName">The type name of the class to be instantiated. (Needs to be derived from <see cref="ICSharpDomainProxy"/>).</param>
         /// <returns>A new instance of a class that is derived from <see cref="ICSharpDomainProxy"/>.</returns>
         public ICSharpDomainProxy CreateInvokeProxy(string assemblyFile, string typeName)
         {
@@ -30,11 +30,11 @@ namespace evrilix.CSharpScript.Utilities
         }
 
         /// <summary>
-        /// Method for creating an instance of a type that is derived from <see cref="CSharpDomainFieldInitializerProxy"/>
+        /// Method for creating an instance of a type that is derived from <see cref="ICSharpDomainFieldInitializerProxy"/>
         /// in a new <see cref="AppDomain"/>.
         /// </summary>
         /// <param name="assemblyFile">The assembly that contains the class to be instantiated.</param>
-        /// <param name="typeName">The type name of the class to be instantiated. (Needs to be derived from <see cref="CSharpDomainFieldInitializerProxy"/>).</param>
+        /// <param name="typeName">The type name of the class to be instantiated. (Needs to be derived from <see cref="ICSharpDomainFieldInitializerProxy"/>).</param>
         /// <returns>A new instance of a class that is derived from <see cref="ICSharpDomainFieldInitializerProxy"/>.</returns>
         public ICSharpDomainFieldInitializerProxy CreateFieldInitializerProxy(string assemblyFile, string typeName)
         {

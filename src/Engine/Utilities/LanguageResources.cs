@@ -13,7 +13,7 @@ namespace evrilix.CSharpScript.Utilities
 
         private static readonly string DE_AtLine = @"In Zeile";
         private static readonly string DE_Column = @"Spalte";
-        private static readonly string DE_CompilationResults = @"Kompilierfehler";
+        private static readonly string DE_CompilationError = @"Kompilierfehler";
         private static readonly string DE_Errors = @"Fehler";
         private static readonly string DE_Warnings = @"Warnungen";
         private static readonly string DE_GenericScriptError = @"Fehler beim Ausführen des Scripts, bitte versuchen Sie es erneut.";
@@ -36,7 +36,7 @@ namespace evrilix.CSharpScript.Utilities
         public static readonly string Column;
 
         /// <summary>
-        /// Message for CompilationResults.
+        /// Message for CompilationError.
         /// </summary>
         public static readonly string CompilationError;  
 
@@ -85,7 +85,7 @@ namespace evrilix.CSharpScript.Utilities
             {
                 AtLine = DE_AtLine;
                 Column = DE_Column;
-                CompilationError = DE_CompilationResults;
+                CompilationError = DE_CompilationError;
                 Errors = DE_Errors;
                 GenericScriptError = DE_GenericScriptError;
                 Line = DE_Line;
