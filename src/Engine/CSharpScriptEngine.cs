@@ -255,11 +255,11 @@ namespace evrilix.CSharpScript.Engine
                                 Cache.DeleteCachePath(cacheItemPath);
                             }
 
-                            Logger.WriteLine(string.Format("Execution finished"));
+                            Logger.WriteLine("Execution finished");
                         }
                         else
                         {
-                            Logger.WriteLine(string.Format("Temp path directory could not be created"));
+                            Logger.WriteLine("Temp path directory could not be created");
                         }
                     }
                 }
@@ -348,7 +348,7 @@ namespace evrilix.CSharpScript.Engine
                 _referenceList = referenceList;
             }
 
-            public System.Reflection.Assembly ResolveAssemblyHandler(object sender, ResolveEventArgs requiredAssemblyArgs)
+            public Assembly ResolveAssemblyHandler(object sender, ResolveEventArgs requiredAssemblyArgs)
             {
                 AssemblyName requiredAssembly = new AssemblyName(requiredAssemblyArgs.Name);
                 Logger.WriteLine("Trying to resolve assembly: " + requiredAssemblyArgs.Name);
@@ -361,7 +361,7 @@ namespace evrilix.CSharpScript.Engine
                     Logger.WriteLine("Directly referenced in script, probing the original file location: " + directReference.OriginalFileLocation);
                     if (File.Exists(directReference.OriginalFileLocation) && Assembly.ReflectionOnlyLoadFrom(directReference.OriginalFileLocation).FullName == requiredAssemblyArgs.Name)
                     {
-                        resolvedAssembly = System.Reflection.Assembly.LoadFile(directReference.OriginalFileLocation);
+                        resolvedAssembly = Assembly.LoadFile(directReference.OriginalFileLocation);
                     }
                 }
 

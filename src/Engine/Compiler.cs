@@ -56,7 +56,7 @@ namespace evrilix.CSharpScript.Engine
       bool errorsFound = errors.HasErrors;
       bool warningsFound = errors.HasWarnings;
 
-      if ((errorsFound || warningsFound))
+      if (errorsFound || warningsFound)
       {
         string warningString = LanguageResources.Warnings + ":";
         string errorString = LanguageResources.Errors + ":";
@@ -128,7 +128,6 @@ namespace evrilix.CSharpScript.Engine
           }
         }
       }
-      return;
     }
   }
 }

@@ -258,7 +258,7 @@ namespace evrilix.CSharpScript.Engine
                             insideMainMethod = true;
 
                             if (!usingInVSRegion &&
-                                !IsCommentedOut(line, "Main"))
+                                !IsCommentedOut(line, Constants.PARSER.ENTRYPOINTMETHODNAME))
                             {
                                 Logger.WriteLine("Main method found");
 
@@ -540,7 +540,7 @@ namespace evrilix.CSharpScript.Engine
         {
             List<CodeTypeDeclaration> codeTypeDeclarationCollection = new List<CodeTypeDeclaration>();
 
-            CodeTypeDeclaration mainClass = new CodeTypeDeclaration($"{Constants.PARSER.MAINCLASSNAME}");
+            CodeTypeDeclaration mainClass = new CodeTypeDeclaration(Constants.PARSER.MAINCLASSNAME);
             mainClass.IsClass = true;
             mainClass.Attributes = MemberAttributes.Public;
             mainClass.BaseTypes.Add(typeof(MarshalByRefObject));

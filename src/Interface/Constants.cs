@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 
 namespace evrilix.CSharpScript.Utilities
 {
@@ -14,8 +13,8 @@ namespace evrilix.CSharpScript.Utilities
         public struct LOGGER
         {
             public static readonly string LOGFILENAME = Path.Combine(Path.GetTempPath(), @"evrilixCSharpScript.log");
-            public static readonly string PROCESSNAME = $"{System.Diagnostics.Process.GetCurrentProcess().ProcessName}";
-            public static readonly string WHITESPACEINDENT = new string(Enumerable.Repeat(' ', 10).ToArray());
+            public static readonly string PROCESSNAME = System.Diagnostics.Process.GetCurrentProcess().ProcessName;
+            public static readonly string WHITESPACEINDENT = new string(' ', 10);
         }
 
         public struct CSHARPSCRIPTENGINE

@@ -275,8 +275,7 @@ namespace evrilix.CSharpScript.Utilities
                 ISet<uint> domainIDsToKeep = new HashSet<uint>();
                 foreach (uint domainID in new List<uint>(_persistentAppDomains))
                 {
-                    uint count = int.MaxValue;
-                    if (!_appDomainRunCount.TryGetValue(domainID, out count) || count > 0)
+                    if (!_appDomainRunCount.TryGetValue(domainID, out uint count) || count > 0)
                     {
                         domainIDsToKeep.Add(domainID);
                         continue;

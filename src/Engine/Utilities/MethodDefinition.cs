@@ -2,10 +2,10 @@ using System;
 
 namespace evrilix.CSharpScript.Utilities
 {
-    [Serializable]
     /// <summary>
     /// Creates a new <see cref="MethodDefinition"/> object.
     /// </summary>
+    [Serializable]
     public class MethodDefinition
     {
         /// <summary>
