@@ -73,7 +73,7 @@ namespace evrilix.CSharpScript.Engine
         {
           Logger.WriteLine(string.Format("Saving cache to disk in file: {0}", fullpath));
 
-          List<Tuple<string, CacheItem>> serializableObject = new List<Tuple<string, CacheItem>>();
+          List<Tuple<string, CacheItem>> cacheEntries = new List<Tuple<string, CacheItem>>();
 
           lock (_lock)
           {
@@ -83,7 +83,7 @@ namespace evrilix.CSharpScript.Engine
               if (_hashAssemblyAssociation.TryGetValue(hash, out cacheItem) && File.Exists(cacheItem.AssemblyPath))
               {
                 Tuple<string, CacheItem> addItem = new Tuple<string, CacheItem>(hash, cacheItem);
-                serializableObject.Add(addItem);
+                cacheEntries.Add(addItem);
               }
             }
           }
@@ -92,7 +92,7 @@ namespace evrilix.CSharpScript.Engine
           {
             using (FileStream stream = new FileStream(fullpath, FileMode.Create, FileAccess.Write, FileShare.Read))
             {
-              WriteCacheEntries(stream, serializableObject);
+              WriteCacheEntries(stream, cacheEntries);
             }
             bIsSuccess = true;
             Logger.WriteLine("Cache saved to disk");
@@ -289,14 +289,14 @@ namespace evrilix.CSharpScript.Engine
         _hashQueue.Clear();
         _hashAssemblyAssociation.Clear();
 
-        List<Tuple<string, CacheItem>> serializableObject = new List<Tuple<string, CacheItem>>();
+        List<Tuple<string, CacheItem>> cacheEntries = new List<Tuple<string, CacheItem>>();
         try
         {
           using (FileStream stream = new FileStream(fullpath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
           {
             if (stream.Length > 0)
             {
-              serializableObject = ReadCacheEntries(stream);
+              cacheEntries = ReadCacheEntries(stream);
             }
           }
         }
@@ -304,11 +304,11 @@ namespace evrilix.CSharpScript.Engine
         {
           Logger.WriteLine(string.Format("Exception while loading cache from disk:{0}{1}", Environment.NewLine, ex.ToString()));
         }
-        if (serializableObject != null)
+        if (cacheEntries != null)
         {
           lock (_lock)
           {
-            foreach (var x in serializableObject)
+            foreach (var x in cacheEntries)
             {
               if (_hashAssemblyAssociation.TryAdd(x.Item1, x.Item2))
               {

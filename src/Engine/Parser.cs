@@ -792,8 +792,8 @@ namespace evrilix.CSharpScript.Engine
             fieldInit.Attributes = MemberAttributes.Public | MemberAttributes.Final;
             fieldInit.ReturnType = new CodeTypeReference(typeof(void));
 
-            CodeParameterDeclarationExpression fieldInitParamRefVars = new CodeParameterDeclarationExpression(typeof(List<KeyValuePair<string, object>>), "fieldValues");
-            fieldInit.Parameters.Add(fieldInitParamRefVars);
+            CodeParameterDeclarationExpression fieldInitParamFieldValues = new CodeParameterDeclarationExpression(typeof(List<KeyValuePair<string, object>>), "fieldValues");
+            fieldInit.Parameters.Add(fieldInitParamFieldValues);
 
             CodeSnippetExpression fieldInitBody = new CodeSnippetExpression("foreach (System.Collections.Generic.KeyValuePair<string, object> fieldValue in fieldValues) { System.Reflection.FieldInfo info = this.GetType().GetField(fieldValue.Key, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic); if (info != null) { info.SetValue(null /* field is static */, fieldValue.Value); } }");
             fieldInit.Statements.Add(fieldInitBody);
