@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using Xunit;
 
 namespace evrilix.CSharpScript.Tests
@@ -28,6 +29,18 @@ namespace evrilix.CSharpScript.Tests
             engine.ProcessScript("WScript.Report(WScript.Users.Count, WScript.Users[1]);", false);
 
             Assert.Equal(new[] { ".Report(2,bob)" }, host.Calls);
+        }
+
+        [Fact]
+        public void ConstantPropertyThatCannotReachScriptIsReportedInsteadOfRunning()
+        {
+            var host = new Host();
+            var engine = host.CreateEngine();
+            engine.AddProperty("", "Clock", new Stopwatch(), false);
+
+            engine.ProcessScript("int unused = 1;", false);
+
+            Assert.Contains(host.Errors, error => error.StartsWith("0,0: System.Runtime.Serialization.SerializationException"));
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Runtime.Remoting;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -455,6 +456,7 @@ namespace evrilix.CSharpScript.Engine
                 if (referenceResolver != null)
                     appDomainContext.AppDomainInstance.AssemblyResolve += referenceResolver;
 
+                ExceptionDispatchInfo fieldInitializationError = null;
                 try
                 {
                     foreach (var typeWithInitializer in TypesWithInitializers)
@@ -481,11 +483,16 @@ namespace evrilix.CSharpScript.Engine
                 {
                     var exceptionMessage = string.Format("Exception: {0}{1}{0}{2}", Environment.NewLine, ex.Message, ex.InnerException != null ? ex.InnerException.Message : "");
                     Logger.WriteLine(string.Format("Exception while initializing fields:{0}{1}{2}", Environment.NewLine, Constants.LOGGER.WHITESPACEINDENT, exceptionMessage));
+                    fieldInitializationError = ExceptionDispatchInfo.Capture(ex);
                 }
 
                 ICSharpDomainProxy appDomainProxy = null;
                 try
                 {
+                    // A script whose properties and delegates could not be set does not run: its error is reported below
+                    if (fieldInitializationError != null)
+                        fieldInitializationError.Throw();
+
                     if (!appDomainContext.AppDomainProxyCollection.ContainsKey(assemblyPath + Constants.PARSER.MAINCLASSNAME))
                     {
                         appDomainProxy = appDomainContext.Factory.CreateInvokeProxy(assemblyPath, string.Format("{0}.{1}", Constants.PARSER.NAMESPACENAME, Constants.PARSER.MAINCLASSNAME));
