@@ -89,19 +89,28 @@ namespace evrilix.CSharpScript.Utilities
                 appDomainSetup
             );
 
-            if (HelperMethods.CopyAssembliesToDirectory(new List<string> { Constants.MISC.ENGINEMODULENAME + ".dll", Constants.MISC.INTERFACEMODULENAME + ".dll" }, Cache.CacheFileLocation))
+            try
             {
-                Logger.WriteLine("Creating instance of AppDomainProxyFactory");
-                //Create the AppDomainProxyFactory in the created AppDomain
-                this.Factory = (AppDomainProxyFactory)AppDomainInstance.CreateInstanceAndUnwrap(
-                    Constants.MISC.ENGINEMODULENAME,
-                    "evrilix.CSharpScript.Utilities.AppDomainProxyFactory"
-                );
+                if (HelperMethods.CopyAssembliesToDirectory(new List<string> { Constants.MISC.ENGINEMODULENAME + ".dll", Constants.MISC.INTERFACEMODULENAME + ".dll" }, Cache.CacheFileLocation))
+                {
+                    Logger.WriteLine("Creating instance of AppDomainProxyFactory");
+                    //Create the AppDomainProxyFactory in the created AppDomain
+                    this.Factory = (AppDomainProxyFactory)AppDomainInstance.CreateInstanceAndUnwrap(
+                        Constants.MISC.ENGINEMODULENAME,
+                        "evrilix.CSharpScript.Utilities.AppDomainProxyFactory"
+                    );
+                }
+                else
+                {
+                    Logger.WriteLine("Could not copy base assemblies to temp dir, AppDomainProxyFactory can not be created");
+                    throw new InvalidOperationException("AppDomainContext without AppDomainProxyFactory must not exist");
+                }
             }
-            else
+            catch
             {
-                Logger.WriteLine("Could not copy base assemblies to temp dir, AppDomainProxyFactory can not be created");
-                throw new InvalidOperationException("AppDomainContext without AppDomainProxyFactory must not exist");
+                // The AppDomain of a context that could not be created is not left behind
+                AppDomain.Unload(AppDomainInstance);
+                throw;
             }
         }
         #endregion
