@@ -453,7 +453,8 @@ namespace evrilix.CSharpScript.Engine
 
                 var appDomainContext = AppDomainContextManager.GetAppDomainContext(domainID, Cache.CacheFileLocation);
 
-                if (referenceResolver != null)
+                // A kept AppDomain already holds the resolver of an assembly that it ran before
+                if (referenceResolver != null && !appDomainContext.AppDomainProxyCollection.ContainsKey(assemblyPath + Constants.PARSER.MAINCLASSNAME))
                     appDomainContext.AppDomainInstance.AssemblyResolve += referenceResolver;
 
                 ExceptionDispatchInfo fieldInitializationError = null;
