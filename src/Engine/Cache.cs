@@ -275,8 +275,11 @@ namespace evrilix.CSharpScript.Engine
     internal static void ClearCache()
     {
         DeleteCachePath(CacheFileLocation);
-        _hashQueue.Clear();
-        _hashAssemblyAssociation.Clear();
+        lock (_lock)
+        {
+          _hashQueue.Clear();
+          _hashAssemblyAssociation.Clear();
+        }
     }
     static void LoadCache()
     {
@@ -286,8 +289,11 @@ namespace evrilix.CSharpScript.Engine
       {
         Logger.WriteLine(string.Format("Loading cache from disk (file: {0})", fullpath));
 
-        _hashQueue.Clear();
-        _hashAssemblyAssociation.Clear();
+        lock (_lock)
+        {
+          _hashQueue.Clear();
+          _hashAssemblyAssociation.Clear();
+        }
 
         List<Tuple<string, CacheItem>> cacheEntries = new List<Tuple<string, CacheItem>>();
         try
