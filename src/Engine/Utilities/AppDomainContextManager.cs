@@ -191,10 +191,13 @@ namespace evrilix.CSharpScript.Utilities
         /// <returns><c>True</c> if the context was removed successfully, <c>False</c> otherwise.</returns>
         internal static bool RemoveAppDomainContext(uint domainID)
         {
-            if (_persistentAppDomains.Contains(domainID))
+            lock (_persistentAppDomainLock)
             {
-                Logger.WriteLine($"Context of persistent AppDomain with ID {domainID} can not be removed");
-                return false;
+                if (_persistentAppDomains.Contains(domainID))
+                {
+                    Logger.WriteLine($"Context of persistent AppDomain with ID {domainID} can not be removed");
+                    return false;
+                }
             }
 
             bool isRemoved = false;
