@@ -508,8 +508,8 @@ namespace evrilix.CSharpScript.Engine
                     {
                         foreach (var hostObject in _soc.HostObjects)
                         {
-                            Logger.WriteLine(string.Format("Initializing host object {0}, Process ID: {1}", hostObject.Name, HostObjectDefinition.ProcessID));
-                            appDomainProxy.InitializeHostApplications(hostObject.Name, hostObject.DispatchObject, HostObjectDefinition.ProcessID);
+                            Logger.WriteLine(string.Format("Initializing host object {0}, Process ID: {1}", hostObject.Name, hostObject.ProcessID));
+                            appDomainProxy.InitializeHostApplications(hostObject.Name, hostObject.DispatchObject, hostObject.ProcessID);
                         }
 
                         var methodName = Constants.PARSER.ENTRYPOINTMETHODNAME;

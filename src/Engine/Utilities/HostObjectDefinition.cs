@@ -11,7 +11,7 @@ namespace evrilix.CSharpScript.Utilities
         /// <summary>
         /// The unique ID of the process that created the object.
         /// </summary>
-        public static uint ProcessID { get; set; }
+        public uint ProcessID { get; set; }
 
         /// <summary>
         /// The name of the object inside the script (script symbol).
