@@ -11,6 +11,13 @@ namespace evrilix.CSharpScript.Example
     {
         public static void Main(string[] args)
         {
+            if (args.Length == 0)
+            {
+                Console.Error.WriteLine("Usage: ExampleHost <script file>");
+                Environment.ExitCode = 1;
+                return;
+            }
+
             var engine = new CSharpScriptEngine();
             CSharpScriptEngine.UseErrorCallback = true;
             engine.AddErrorCallback(new ErrorHandler((lineText, line, position, errorMessage) =>
